@@ -42,10 +42,10 @@ internal sealed class Importacao
         if (s.Length == 0) return "";
         if (!s.StartsWith("CYRODOR ", StringComparison.OrdinalIgnoreCase) && !s.Equals("CYRODOR", StringComparison.OrdinalIgnoreCase))
             return "CYRODOR " + s;
-        return "CYRODOR " + s[3..].Trim();
+        return "CYRODOR " + s[7..].Trim();
     }
 
-    public static string Descricao(string nome) => NomeFamilia(nome)[4..]; // "CYRODOR X" -> "X"
+    public static string Descricao(string nome) => NomeFamilia(nome)[8..]; // "CYRODOR X" -> "X"
 
     // O nome de origem sem os "zz" do início (ou o próprio, se não sobrar nada)
     static string SemZz(string s)
@@ -236,7 +236,7 @@ internal sealed class Importacao
         var naoOk = Familias.Where(f => f.Incluir).SelectMany(f => f.Perfis).Count(p => p.Erro);
         if (naoOk > 0) r.Add($"{naoOk} perfil(is) com erro (forma errada, nome repetido ou vazio): renomeie ou desmarque.");
         foreach (var a in Alvos())
-            if (a.Nome.Length <= 4) r.Add("Família de destino sem nome.");
+            if (a.Nome.Length <= 8) r.Add("Família de destino sem nome.");
             else if (a.Nova)
             {
                 // Uma família nova não pode chamar-se como outra que já exista no AS (de fábrica ou CYRODOR)
