@@ -56,7 +56,7 @@ public partial class App : Application
             if (!Hub.IsMock && Hub.Installer.InstalledByLauncher)
             {
                 var impl = Hub.Installer.ImplPath;
-                _ = System.Threading.Tasks.Task.Run(() => BibliotecaPerfisInstaller.TalvezInstalar(impl));
+                _ = System.Threading.Tasks.Task.Run(() => BibliotecaPerfisInstaller.TalvezInstalar(impl, false));
             }
         }
         catch (Exception ex) { AppLog.Error("biblioteca de perfis", ex); }
@@ -67,7 +67,7 @@ public partial class App : Application
             if (!Hub.IsMock && Hub.Installer.InstalledByLauncher)
             {
                 var implDet = Hub.Installer.ImplPath;
-                _ = System.Threading.Tasks.Task.Run(() => DetalhamentoInstaller.TalvezInstalar(implDet));
+                _ = System.Threading.Tasks.Task.Run(() => DetalhamentoInstaller.TalvezInstalar(implDet, false));
                 // Modelos de reparo, também em segundo plano.
                 _ = System.Threading.Tasks.Task.Run(() => ModelosReparoInstaller.TalvezReparar());
             }

@@ -41,7 +41,7 @@ public partial class MainWindow : Window
         updateTimer.Tick += async (_, _) =>
         {
             if (Hub.Auth.Current is null) return;   // nada de modal por cima da tela de login
-            if (Host.Content is HomeView home) await home.CheckAsync(notifyIfBusy: false);
+            if (Host.Content is HomeView home) await home.CheckAsync(interactive: false);
             else await PluginOps.CheckAllAsync(notifyIfBusy: false);
         };
         updateTimer.Start();
@@ -156,9 +156,7 @@ public partial class MainWindow : Window
         catch (Exception ex) { AppLog.Error("OpenUrl", ex); }
     }
 
-    public static bool IsSafeUrl(string url) =>
-        Uri.TryCreate(url, UriKind.Absolute, out var u)
-        && (u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeMailto);
+    public static bool IsSafeUrl(string url) => AppCatalog.IsSafeUrl(url);
 
     // aviso de nova versão do launcher — pergunta aqui e reinicia pra aplicar
     private async Task CheckLauncherUpdateAsync()

@@ -49,7 +49,7 @@ public static class Program
                     .GetAwaiter().GetResult();
                 CYRODOR.Licensing.HelperResult.Save(res);
                 AppLog.Info($"license-refresh: {res.Outcome} {res.Message} {res.Detail}");
-                return res.Outcome == CYRODOR.Licensing.RefreshOutcome.Valid ? 0 : 2;
+                return res.Outcome == CYRODOR.Licensing.RefreshOutcome.Ok ? 0 : 2;
             }
             catch (Exception ex)
             {

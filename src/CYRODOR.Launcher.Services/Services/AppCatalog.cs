@@ -133,8 +133,8 @@ public static class AppCatalog
     public static bool Usable(CatalogProduct p)
     {
         if (p is null || string.IsNullOrWhiteSpace(p.Name) || !IdRx.IsMatch(p.Id ?? "") || !IdRx.IsMatch(p.LicenseCode ?? "")) return false;
-        if (p.SalesUrl != null && !MainWindow.IsSafeUrl(p.SalesUrl)) return false;
-        if (p.InfoUrl != null && !MainWindow.IsSafeUrl(p.InfoUrl)) return false;
+        if (p.SalesUrl != null && !IsSafeUrl(p.SalesUrl)) return false;
+        if (p.InfoUrl != null && !IsSafeUrl(p.InfoUrl)) return false;
         if (p.ReleaseProduct != null && !IdRx.IsMatch(p.ReleaseProduct)) return false;
         return p.Install switch
         {
@@ -147,6 +147,11 @@ public static class AppCatalog
             _ => false,
         };
     }
+
+    /// <summary>Links que o launcher aceita abrir ou mostrar: só https e mailto.</summary>
+    public static bool IsSafeUrl(string url) =>
+        Uri.TryCreate(url, UriKind.Absolute, out var u)
+        && (u.Scheme == Uri.UriSchemeHttps || u.Scheme == Uri.UriSchemeMailto);
 
     /// <summary>Nome do instalador no release, pelo padrão recomendado <c>{Produto}-{versão}-setup.exe</c>
     /// ("CYRODORCalc-…", "CYRODORStruct-…").</summary>

@@ -39,7 +39,7 @@ public static class AppProducts
     public static bool Included(PlanStatus? plan, string code)
     {
         if (plan is null || plan.Status is SubscriptionStatus.None or SubscriptionStatus.Expired
-            or SubscriptionStatus.Canceled or SubscriptionStatus.Suspended) return false;
+            or SubscriptionStatus.Cancelled or SubscriptionStatus.Suspended) return false;
         // Servidor antigo (sem matriz): o plugin segue pela lista de recursos do plano
         if (plan.Products is not null) return plan.Products.TryGetValue(code, out var ms) && ms.Length > 0;
         return code == PluginAsCode && plan.Features.Count > 0;

@@ -136,10 +136,10 @@ public static class ProgramInstaller
             {
                 var r = await CYRODOR.Licensing.LicenseClient.RefreshLicenseAsync(
                     session.AccessToken, Hub.Config.Api.BaseUrl, p.LicenseCode + "-" + (inst.Version ?? "?"),
-                    machineId: "", userAgent: "CYRODOR.Launcher/" + Hub.LauncherVersion, ct: ct,
-                    lockedProduct: p.LicenseCode);
+                    asVersion: "", userAgent: "CYRODOR.Launcher/" + Hub.LauncherVersion, ct: ct,
+                    product: p.LicenseCode);
                 AppLog.Info($"licença {p.LicenseCode}: {r.Outcome} {r.Message} {r.Detail}");
-                if (r.Outcome is CYRODOR.Licensing.RefreshOutcome.RevokedByAdmin or CYRODOR.Licensing.RefreshOutcome.BlockedByAdmin)
+                if (r.Outcome is CYRODOR.Licensing.RefreshOutcome.Denied)
                     return r.Message;
             }
         }

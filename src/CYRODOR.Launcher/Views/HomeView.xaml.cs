@@ -33,8 +33,8 @@ public partial class HomeView : UserControl
         var prereq = Prereqs.Notice();
         if (prereq is not null)
         {
-            Notice(prereq.Value.title, prereq.Value.text, prereq.Value.brush,
-                prereq.Value.brush == "Error" ? "ErrorSoft" : "AccentSoft");
+            Notice(prereq.Value.Title, prereq.Value.Text, prereq.Value.Level,
+                prereq.Value.Level == "Error" ? "ErrorSoft" : "AccentSoft");
             if (AsBlocks) NoticeActions.Visibility = Visibility.Visible; // trial/instalar mesmo assim
         }
 

@@ -20,6 +20,20 @@ public sealed class ProgramsPanel : UserControl
 
     public double CardWidth { get; private set; } = 264;
 
+    public ProgramsPanel()
+    {
+        _source = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10), Visibility = Visibility.Collapsed }
+            .Apply(t => t.SetResourceReference(FrameworkElement.StyleProperty, "Hint"));
+        _cards = new WrapPanel();
+        _progress = new ProgressBar { Height = 6, Maximum = 1, Margin = new Thickness(0, 0, 14, 8), Visibility = Visibility.Collapsed };
+        _message = new TextBlock { TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed };
+        var root = new StackPanel();
+        foreach (var e in new UIElement[] { _source, _cards, _progress, _message }) root.Children.Add(e);
+        Content = root;
+        Loaded += OnLoaded;
+        SizeChanged += OnSizeChanged;
+    }
+
     private void Resize(double w)
     {
         if (w <= 0) return;
