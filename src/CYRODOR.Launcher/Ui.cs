@@ -17,7 +17,7 @@ public static class Ui
     public static void Show(TextBlock target, string? text, bool error = false)
     {
         target.Text = text ?? "";
-        target.Foreground = Res(error ? "Error" : "Ok");
+        target.SetResourceReference(TextBlock.ForegroundProperty, error ? "Error" : "Ok");
         target.Visibility = string.IsNullOrWhiteSpace(text) ? Visibility.Collapsed : Visibility.Visible;
     }
 
@@ -71,8 +71,8 @@ public static class Ui
             _ => (string.IsNullOrWhiteSpace(raw) ? status.ToString() : raw, "Warn"),
         };
         text.Text = label;
-        text.Foreground = Res(color);
-        badge.Background = Res(color == "Ok" ? "OkSoft" : color == "Error" ? "ErrorSoft" : "AccentSoft");
+        text.SetResourceReference(TextBlock.ForegroundProperty, color);
+        badge.SetResourceReference(Border.BackgroundProperty, color == "Ok" ? "OkSoft" : color == "Error" ? "ErrorSoft" : "AccentSoft");
     }
 
     /// <summary>Dias que faltam até a data (arredonda para cima; vencida ou sem data = 0).</summary>

@@ -23,8 +23,8 @@ internal static class BaseCyrodor
     {
         var sql = script(Script);
         if (sql is null) return new Resultado(false, "sem o script " + Script + " — nada feito");
-        if (!forcar && DetalhamentoBanco.Existe(c, null, Registro))
-            using (var q = DetalhamentoBanco.Cmd(c, null, $"SELECT COUNT(*) FROM {Registro} WHERE Versao >= @v", ("@v", Versao)))
+        if (!forcar && PadraoAs.Existe(c, null, Registro))
+            using (var q = PadraoAs.Cmd(c, null, $"SELECT COUNT(*) FROM {Registro} WHERE Versao >= @v", ("@v", Versao)))
                 if (Convert.ToInt32(q.ExecuteScalar(), CultureInfo.InvariantCulture) > 0)
                     return new Resultado(false, $"correção {Versao} já aplicada");
 
@@ -34,9 +34,9 @@ internal static class BaseCyrodor
         try
         {
             foreach (var l in lotes)
-                using (var cmd = DetalhamentoBanco.Cmd(c, tx, l))
+                using (var cmd = PadraoAs.Cmd(c, tx, l))
                     cmd.ExecuteNonQuery();
-            using (var cmd = DetalhamentoBanco.Cmd(c, tx, $"INSERT INTO {Registro} (Versao, Quando, Origem) VALUES (@v, GETDATE(), @o)",
+            using (var cmd = PadraoAs.Cmd(c, tx, $"INSERT INTO {Registro} (Versao, Quando, Origem) VALUES (@v, GETDATE(), @o)",
                 ("@v", Versao), ("@o", origem)))
                 cmd.ExecuteNonQuery();
             tx.Commit();

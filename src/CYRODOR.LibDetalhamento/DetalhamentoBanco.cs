@@ -46,42 +46,43 @@ internal static class DetalhamentoBanco
             {
                 var nome = "CYRODOR_bkp_" + t + "_" + stamp;
                 if (nome.Length > 128) nome = nome[..128];
-                if (!Existe(c, tx, nome))
-                    using (var cmd = Cmd(c, tx, $"SELECT * INTO {Q(nome)} FROM {Q(t)}"))
+                if (!PadraoAs.Existe(c, tx, nome))
+                    using (var cmd = PadraoAs.Cmd(c, tx, $"SELECT * INTO {Q(nome)} FROM {Q(t)}"))
                         cmd.ExecuteNonQuery();
                 backups.Add(nome);
             }
 
-            foreach (var g in plano.Grupos)
-            {
-                using (var cmd = Cmd(c, tx, $"DELETE FROM {Q(g.Tabela)} WHERE [Key] = @k", ("@k", g.Grupo)))
-                    cmd.ExecuteNonQuery();
-                Inserir(c, tx, p.Tabela(banco, g.Tabela)!, e.T(g.Tabela)!, g.Linhas);
-                log?.Invoke($"{g.Tabela}: grupo {g.Grupo} refeito ({g.Linhas.Count} item(ns))");
-            }
+            // as linhas novas antes dos grupos e dos ajustes que apontam para elas
             foreach (var ins in plano.Insercoes.GroupBy(i => i.Tabela, StringComparer.OrdinalIgnoreCase))
             {
                 Inserir(c, tx, p.Tabela(banco, ins.Key)!, e.T(ins.Key)!, ins.Select(i => i.Linha).ToList());
                 log?.Invoke($"{ins.Key}: {ins.Count()} linha(s) nova(s)");
             }
+            foreach (var g in plano.Grupos)
+            {
+                using (var cmd = PadraoAs.Cmd(c, tx, $"DELETE FROM {Q(g.Tabela)} WHERE [Key] = @k", ("@k", g.Grupo)))
+                    cmd.ExecuteNonQuery();
+                Inserir(c, tx, p.Tabela(banco, g.Tabela)!, e.T(g.Tabela)!, g.Linhas);
+                log?.Invoke($"{g.Tabela}: grupo {g.Grupo} refeito ({g.Linhas.Count} item(ns))");
+            }
             foreach (var a in plano.Atualizacoes)
             {
                 var sets = a.Valores.Keys.Select((col, j) => $"{Q(col)} = @p{j}").ToList();
                 var args = a.Valores.Values.Select((v, j) => ("@p" + j, v)).Append(("@k", (object?)a.Chave)).ToArray();
-                using var cmd = Cmd(c, tx, $"UPDATE {Q(a.Tabela)} SET {string.Join(", ", sets)} WHERE [Key] = @k", args);
+                using var cmd = PadraoAs.Cmd(c, tx, $"UPDATE {Q(a.Tabela)} SET {string.Join(", ", sets)} WHERE [Key] = @k", args);
                 cmd.ExecuteNonQuery();
                 log?.Invoke($"{a.Tabela} {a.Chave}: {string.Join(", ", a.Valores.Keys)}");
             }
 
             if (plano.MapaMudou)
             {
-                if (!Existe(c, tx, TabelaMapa))
-                    using (var cmd = Cmd(c, tx, $"CREATE TABLE {TabelaMapa} (Tabela nvarchar(128) NOT NULL, Hash varchar(32) NOT NULL, " +
+                if (!PadraoAs.Existe(c, tx, TabelaMapa))
+                    using (var cmd = PadraoAs.Cmd(c, tx, $"CREATE TABLE {TabelaMapa} (Tabela nvarchar(128) NOT NULL, Hash varchar(32) NOT NULL, " +
                                                 "ChavePacote nvarchar(400) NULL, ChaveCliente nvarchar(400) NULL, Versao nvarchar(64) NULL, " +
                                                 $"Origem nvarchar(200) NULL, Quando datetime NOT NULL, CONSTRAINT PK_{TabelaMapa} PRIMARY KEY (Tabela, Hash))"))
                         cmd.ExecuteNonQuery();
                 foreach (var m in plano.Mapa)
-                    using (var cmd = Cmd(c, tx, $"INSERT INTO {TabelaMapa} (Tabela, Hash, ChavePacote, ChaveCliente, Versao, Origem, Quando) VALUES (@t, @h, @p, @c, @v, @o, GETDATE())",
+                    using (var cmd = PadraoAs.Cmd(c, tx, $"INSERT INTO {TabelaMapa} (Tabela, Hash, ChavePacote, ChaveCliente, Versao, Origem, Quando) VALUES (@t, @h, @p, @c, @v, @o, GETDATE())",
                         ("@t", m.Tabela), ("@h", m.Hash), ("@p", m.ChavePacote), ("@c", m.ChaveCliente), ("@v", p.Versao), ("@o", origem)))
                         cmd.ExecuteNonQuery();
             }
@@ -170,6 +171,9 @@ internal static class DetalhamentoBanco
                 {
                     var id = Id(t, g.First());
                     if (Mapeada(t, id, g.Key)) continue;
+                    // o grupo vai inteiro ou fica de fora inteiro, como nos grupos de fábrica
+                    var fora = g.Select(l => { Seguir(t, l, chaves, outras, out var f); return f; }).FirstOrDefault(f => f is not null);
+                    if (fora is not null) { plano.Pulados.Add($"{t.Nome} {g.Key}: {fora}"); continue; }
                     if (et.Grupos.TryGetValue(g.Key, out var atual))
                     {
                         var cols = Comparadas(t, et, true).ToList();
@@ -192,7 +196,13 @@ internal static class DetalhamentoBanco
                 {
                     var id = Id(t, l);
                     var k = t.Chave(l);
-                    if (Mapeada(t, id, k) || Achar(t, et, Seguir(t, l, chaves, outras, out _)) is not null) continue;
+                    if (Mapeada(t, id, k)) continue;
+                    if (Achar(t, et, Seguir(t, l, chaves, outras, out _)) is { } c)
+                    {
+                        // já está aqui, talvez com outra chave: as referências seguem a dela
+                        if (k is long de && Pacote.Long(et.Valor(c, "Key")) is long para) Segue(t.Nome, de, para, false);
+                        continue;
+                    }
                     if (k is long kk && et.Linhas.ContainsKey(kk)) Segue(t.Nome, kk, Livre(t, et), true);
                     novas.Add((t, et, l, id));
                 }
@@ -329,31 +339,9 @@ internal static class DetalhamentoBanco
 
     internal static string Q(string id) => "[" + id.Replace("]", "]]") + "]";
 
-    internal static DbCommand Cmd(DbConnection c, DbTransaction? tx, string sql, params (string Nome, object? Valor)[] args)
-    {
-        var cmd = c.CreateCommand();
-        cmd.CommandText = sql;
-        cmd.Transaction = tx;
-        cmd.CommandTimeout = 300;
-        foreach (var (nome, valor) in args)
-        {
-            var p = cmd.CreateParameter();
-            p.ParameterName = nome;
-            p.Value = valor ?? DBNull.Value;
-            cmd.Parameters.Add(p);
-        }
-        return cmd;
-    }
-
-    internal static bool Existe(DbConnection c, DbTransaction? tx, string tabela)
-    {
-        using var cmd = Cmd(c, tx, "SELECT CASE WHEN OBJECT_ID(@t, 'U') IS NULL THEN 0 ELSE 1 END", ("@t", "dbo." + Q(tabela)));
-        return Convert.ToInt32(cmd.ExecuteScalar(), CultureInfo.InvariantCulture) == 1;
-    }
-
     static List<object?[]> Ler(DbConnection c, DbTransaction? tx, string sql, out List<string> nomes)
     {
-        using var cmd = Cmd(c, tx, sql);
+        using var cmd = PadraoAs.Cmd(c, tx, sql);
         using var r = cmd.ExecuteReader();
         nomes = Enumerable.Range(0, r.FieldCount).Select(r.GetName).ToList();
         var linhas = new List<object?[]>();
@@ -364,7 +352,9 @@ internal static class DetalhamentoBanco
                 linha[i] = r.IsDBNull(i) ? null : r.GetValue(i) switch
                 {
                     // número inteiro é long e real é double, como no pacote
-                    float f => (double)f, decimal d => (double)d, int n => (long)n, short n => (long)n, byte n => (long)n, var v => v,
+                    float f => (double)f, decimal d => (double)d, int n => (long)n, short n => (long)n, byte n => (long)n,
+                    DateTime d => d.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture),   // a data como o pacote a grava
+                    var v => v,
                 };
             linhas.Add(linha);
         }
@@ -377,14 +367,14 @@ internal static class DetalhamentoBanco
         var e = new Estado();
         foreach (var t in p.Do(banco))
         {
-            if (!Existe(c, tx, t.Nome)) continue;
+            if (!PadraoAs.Existe(c, tx, t.Nome)) continue;
             var et = new EstadoTabela();
             var linhas = Ler(c, tx, "SELECT * FROM " + Q(t.Nome), out var nomes);
             et.Colunas = nomes;
             foreach (var l in linhas) Acrescentar(t, et, l);
             e.Tabelas[t.Nome] = et;
         }
-        if (Existe(c, tx, TabelaMapa))
+        if (PadraoAs.Existe(c, tx, TabelaMapa))
             foreach (var l in Ler(c, tx, $"SELECT Tabela, Hash, ChaveCliente FROM {TabelaMapa}", out _))
                 e.Mapa[((string)l[0]!, (string)l[1]!)] = new EntradaMapa(Convert.ToString(l[2], CultureInfo.InvariantCulture) ?? "", (string)l[1]!);
         return e;
@@ -397,11 +387,11 @@ internal static class DetalhamentoBanco
         if (usa.Count == 0 || linhas.Count == 0) return;
         // as chaves vêm do pacote: numa coluna IDENTITY o valor explícito precisa do IDENTITY_INSERT
         string? colunaIdentidade;
-        using (var q = Cmd(c, tx, "SELECT name FROM sys.identity_columns WHERE object_id = OBJECT_ID(@t)", ("@t", "dbo." + Q(t.Nome))))
+        using (var q = PadraoAs.Cmd(c, tx, "SELECT name FROM sys.identity_columns WHERE object_id = OBJECT_ID(@t)", ("@t", "dbo." + Q(t.Nome))))
             colunaIdentidade = q.ExecuteScalar() as string;
         var identidade = usa.Any(x => x.Nome.Equals(colunaIdentidade, StringComparison.OrdinalIgnoreCase));
-        if (identidade) using (var on = Cmd(c, tx, $"SET IDENTITY_INSERT {Q(t.Nome)} ON")) on.ExecuteNonQuery();
-        using (var cmd = Cmd(c, tx, $"INSERT INTO {Q(t.Nome)} ({string.Join(",", usa.Select(x => Q(x.Nome)))}) " +
+        if (identidade) using (var on = PadraoAs.Cmd(c, tx, $"SET IDENTITY_INSERT {Q(t.Nome)} ON")) on.ExecuteNonQuery();
+        using (var cmd = PadraoAs.Cmd(c, tx, $"INSERT INTO {Q(t.Nome)} ({string.Join(",", usa.Select(x => Q(x.Nome)))}) " +
                                     $"VALUES ({string.Join(",", usa.Select((_, j) => "@p" + j))})"))
         {
             var ps = usa.Select((_, j) => { var p = cmd.CreateParameter(); p.ParameterName = "@p" + j; cmd.Parameters.Add(p); return p; }).ToList();
@@ -412,6 +402,6 @@ internal static class DetalhamentoBanco
                 cmd.ExecuteNonQuery();
             }
         }
-        if (identidade) using (var off = Cmd(c, tx, $"SET IDENTITY_INSERT {Q(t.Nome)} OFF")) off.ExecuteNonQuery();
+        if (identidade) using (var off = PadraoAs.Cmd(c, tx, $"SET IDENTITY_INSERT {Q(t.Nome)} OFF")) off.ExecuteNonQuery();
     }
 }

@@ -496,12 +496,12 @@ namespace CYRODOR.LibDetalhamento
             return "powershell.exe " + ArgsScript();
         }
 
-        static bool Existe(DbConnection c, DbTransaction tx, string tabela)
+        internal static bool Existe(DbConnection c, DbTransaction? tx, string tabela)
         {
             using (var cmd = Cmd(c, tx, "SELECT CASE WHEN OBJECT_ID(@t, 'U') IS NULL THEN 0 ELSE 1 END", ("@t", "dbo.[" + tabela.Replace("]", "]]") + "]")))
                 return Convert.ToInt32(cmd.ExecuteScalar(), CultureInfo.InvariantCulture) == 1;
         }
-        static DbCommand Cmd(DbConnection c, DbTransaction tx, string sql, params (string, object)[] args)
+        internal static DbCommand Cmd(DbConnection c, DbTransaction? tx, string sql, params (string, object?)[] args)
         {
             var cmd = c.CreateCommand();
             cmd.CommandText = sql;

@@ -119,7 +119,7 @@ internal static class LicenseClient
         private static readonly System.Collections.Generic.List<System.Net.Http.HttpClient> Keep = new();
         private readonly System.Net.Http.HttpClient _owner;
         public HttpResponseMessage Response { get; }
-        public OwnedResponse(HttpResponseMessage r, System.Net.Http.HttpClient owner) { Response = r; _owner = owner; Keep.Add(owner); if (Keep.Count > 8) { Keep[0].Dispose(); Keep.RemoveAt(0); } }
+        public OwnedResponse(HttpResponseMessage r, System.Net.Http.HttpClient owner) { Response = r; _owner = owner; lock (Keep) { Keep.Add(owner); if (Keep.Count > 8) { Keep[0].Dispose(); Keep.RemoveAt(0); } } }
     }
 
     /// <summary>

@@ -11,8 +11,8 @@
 //   POST auth/invite/accept           {email,code,password,name?}   → 200 Token | 400
 //   POST auth/password-reset/request  {email}                       → 204; prints "CODE reset <email> <code>" when the account exists
 //   POST auth/password-reset/complete {email,code,password}         → 204 | 400  (the account's tokens end)
-//   GET  auth/me (Bearer)                                           → 200 {name,email} | 401
-// Token: {accessToken, refreshToken, expiresIn (seconds), name, email}. Codes look like ABCD-EFGH and serve once.
+// Token: {accessToken, refreshToken, expiresIn (seconds), name, email, channel (the account's update channel, or null)}.
+// Codes look like ABCD-EFGH and serve once.
 // Other areas check the bearer token with Accounts.User(HttpContext) → the Account, or null (answer 401).
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -24,6 +24,7 @@ public sealed class Account
     public string Email { get; set; } = "";
     public string? Password { get; set; }
     public string Name { get; set; } = "";
+    public string? Channel { get; set; }
 }
 
 public sealed record AuthBody(string? Email, string? Password, string? RefreshToken, string? Code, string? Name);
@@ -58,7 +59,7 @@ public sealed class Accounts(Outbox outbox)
         string access = Random(), refresh = Random();
         _access[access] = (a.Email, DateTimeOffset.UtcNow + AccessLife);
         _refresh[refresh] = a.Email;
-        return new { accessToken = access, refreshToken = refresh, expiresIn = (long)AccessLife.TotalSeconds, name = a.Name, email = a.Email };
+        return new { accessToken = access, refreshToken = refresh, expiresIn = (long)AccessLife.TotalSeconds, name = a.Name, email = a.Email, channel = a.Channel };
     }
 
     public object? Login(string? email, string? password)
@@ -135,8 +136,5 @@ public static class Auth
         { a.SendCode("reset", b.Email, _ => true); return Results.NoContent(); });
         app.MapPost("auth/password-reset/complete", (AuthBody b, Accounts a) =>
             a.UseCode(b, "reset") != null ? Results.NoContent() : Problem(400, BadCode));
-
-        app.MapGet("auth/me", (HttpContext ctx) =>
-            Accounts.User(ctx) is { } u ? Results.Ok(new { name = u.Name, email = u.Email }) : Problem(401, "Sessão encerrada. Entre de novo."));
     }
 }

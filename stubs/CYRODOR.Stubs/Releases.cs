@@ -3,12 +3,13 @@
 // releases/latest?product=&channel= answers the newest of them with its sha256, releases/download/<channel>/<file> serves its bytes.
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
+using NuGet.Versioning;
 
 namespace CYRODOR.Stubs;
 
 public static partial class Releases
 {
-    [GeneratedRegex(@"^(?<product>[a-z0-9-]+?)-(?<version>\d+(\.\d+){1,3}(-[0-9A-Za-z.]+)?)\.[a-z]+$")]
+    [GeneratedRegex(@"^(?<product>[a-z0-9-]+?)-(?<version>\d+(\.\d+){1,3}(-[0-9A-Za-z]+(\.[0-9A-Za-z]+)*)?)\.[a-z]+$")]
     private static partial Regex FileName();
 
     [GeneratedRegex("^[a-z0-9-]+$")]
@@ -23,7 +24,7 @@ public static partial class Releases
                 ? Directory.EnumerateFiles(Path.Combine(root, channel))
                     .Select(f => (File: f, Match: FileName().Match(Path.GetFileName(f))))
                     .Where(x => x.Match.Success && x.Match.Groups["product"].Value == product)
-                    .OrderByDescending(x => Order(x.Match.Groups["version"].Value)).FirstOrDefault()
+                    .OrderByDescending(x => NuGetVersion.Parse(x.Match.Groups["version"].Value)).FirstOrDefault()
                 : default;
             if (newest.File is null)
                 return Results.Problem(detail: $"Nenhuma versão de {product} publicada no canal {channel}.", statusCode: 404);
@@ -42,12 +43,5 @@ public static partial class Releases
             Channel().IsMatch(channel) && FileName().IsMatch(file) && File.Exists(Path.Combine(root, channel, file))
                 ? Results.File(Path.Combine(root, channel, file), "application/octet-stream")
                 : Results.NotFound());
-    }
-
-    /// <summary>1.10.0 after 1.9.0; a release after its own pre-releases.</summary>
-    private static (Version, bool, string) Order(string version)
-    {
-        var dash = version.IndexOf('-');
-        return dash < 0 ? (Version.Parse(version), true, "") : (Version.Parse(version[..dash]), false, version[(dash + 1)..]);
     }
 }

@@ -16,8 +16,11 @@ public partial class SettingsView : UserControl
         ShowFolders();
         (Hub.Channel == "beta" ? Beta : Stable).IsChecked = true;
         ShowChannelNote();
-        (ThemeManager.IsDark ? Dark : Light).IsChecked = true;
+        ShowTheme();
         _ready = true;
+        // o botão de tema da barra lateral também troca: a escolha aqui acompanha
+        Loaded += (_, _) => ThemeManager.Changed += ShowTheme;
+        Unloaded += (_, _) => ThemeManager.Changed -= ShowTheme;
     }
 
     private void ShowFolders()
@@ -25,6 +28,8 @@ public partial class SettingsView : UserControl
         PluginsFolder.Text = Hub.Prefs.EffectivePluginsFolder;
         PackageFolder.Text = Hub.Prefs.EffectivePackageFolder;
     }
+
+    private void ShowTheme() => (ThemeManager.IsDark ? Dark : Light).IsChecked = true;
 
     private void ShowChannelNote() => ChannelNote.Text = Hub.ServerChannel is { } server
         ? $"A sua conta segue o canal {(server == "beta" ? "beta" : "estável")}: ele vale sobre esta escolha."

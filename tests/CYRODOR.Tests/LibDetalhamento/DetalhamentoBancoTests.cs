@@ -14,7 +14,7 @@ public class DetalhamentoBancoTests
        "fabrica": [[1, "F1", 1], [2, "F2", 1], [3, "F3", 1], [4, "F4", 1]]},
       {"banco": "ASTORDETAILS", "nome": "DetailStyleMapItems", "tipo": "itens",
        "colunas": [{"nome": "Key", "tipo": "bigint"}, {"nome": "Order", "tipo": "int"}, {"nome": "DetailStyle", "tipo": "bigint"}],
-       "novas": [[500, 1, 100], [500, 2, 101], [501, 1, 4]],
+       "novas": [[500, 1, 100], [500, 2, 101], [501, 1, 1], [501, 2, 4]],
        "grupos": [{"grupo": 7, "antes": [[7, 1, 1]], "depois": [[7, 1, 1], [7, 2, 100]]}],
        "fabrica": [[7, 1, 1]]},
       {"banco": "ASTORDETAILS", "nome": "DetManualAnnotationType", "tipo": "linhas",
@@ -30,17 +30,19 @@ public class DetalhamentoBancoTests
     static Estado Cliente(long itemGrupo7 = 1)
     {
         var e = new Estado();
-        void T(string nome, params object?[][] linhas)
-        {
-            var t = P.Tabela("ASTORDETAILS", nome)!;
-            var et = e.Tabelas[nome] = new EstadoTabela { Colunas = t.Colunas.Select(c => c.Nome).ToList() };
-            foreach (var l in linhas) DetalhamentoBanco.Acrescentar(t, et, l);
-        }
+        void T(string nome, params object?[][] linhas) => Tabela(e, P, nome, linhas);
         T("DetailStyle", [1L, "F1", 1.0], [2L, "F2", 5.0], [3L, "F3", 1.0], [4L, "Outra", 1.0], [100L, "Do cliente", 1.0]);
         T("DetailStyleMapItems", [7L, 1L, itemGrupo7]);
         T("DetManualAnnotationType", [9L, false]);
         T("GlobalSettings", ["Units", "mm"]);
         return e;
+    }
+
+    static void Tabela(Estado e, Pacote p, string nome, params object?[][] linhas)
+    {
+        var t = p.Tabela("ASTORDETAILS", nome)!;
+        var et = e.Tabelas[nome] = new EstadoTabela { Colunas = t.Colunas.Select(c => c.Nome).ToList() };
+        foreach (var l in linhas) DetalhamentoBanco.Acrescentar(t, et, l);
     }
 
     /// <summary>Faz no estado o que Aplicar grava.</summary>
@@ -71,7 +73,7 @@ public class DetalhamentoBancoTests
         Assert.Equal(new[] { "DetailStyle 103 CYRODOR A 1", "DetailStyle 101 CYRODOR B 1", "DetailStyleMapItems 500 1 103",
                              "DetailStyleMapItems 500 2 101", "GlobalSettings DimStyle CY" },
             p.Insercoes.Select(i => i.Tabela + " " + string.Join(" ", i.Linha.Select(Pacote.Texto))));
-        // o grupo 501 aponta para DetailStyle 4, que neste AS é outra
+        // um item do grupo 501 aponta para DetailStyle 4, que neste AS é outra: o grupo inteiro fica de fora
         Assert.Equal("DetailStyleMapItems 501: DetailStyle aponta para DetailStyle 4, que neste AS é outra", Assert.Single(p.Pulados));
         // Scale da 1 ainda no "antes": ajustado; o da 2 o cliente mudou: mantido; Selected é ignorada
         var a = Assert.Single(p.Atualizacoes);
@@ -105,6 +107,22 @@ public class DetalhamentoBancoTests
         var outra = DetalhamentoBanco.Planejar(P, "ASTORDETAILS", e);
         Assert.True(outra.BaseDiferente && outra.Vazio);
         Assert.Equal("base do AS diferente da do CYRODOR (ex.: pasta USA) — não instalado", outra.Resumo());
+    }
+
+    [Fact]
+    public void Planejar_IdentidadeJaPresenteComOutraChaveLevaAsReferencias()
+    {
+        var p = Pacote.Ler("""
+        {"formato": 1, "tabelas": [
+          {"banco": "ASTORDETAILS", "nome": "DetObjQualifierSet", "tipo": "identidade", "identidade": ["Name"],
+           "colunas": [{"nome": "Key", "tipo": "bigint"}, {"nome": "Name", "tipo": "nvarchar(100)"}], "novas": [[60, "CYRODOR Q"]]},
+          {"banco": "ASTORDETAILS", "nome": "NecessaryViewsConfiguration", "tipo": "linhas",
+           "colunas": [{"nome": "Key", "tipo": "bigint"}, {"nome": "DetObjQualifierSet", "tipo": "bigint"}], "novas": [[10, 60]]}]}
+        """);
+        var e = new Estado();
+        Tabela(e, p, "DetObjQualifierSet", [80L, "CYRODOR Q"]);
+        Tabela(e, p, "NecessaryViewsConfiguration");
+        Assert.Equal(new object?[] { 10L, 80L }, Assert.Single(DetalhamentoBanco.Planejar(p, "ASTORDETAILS", e).Insercoes).Linha);
     }
 
     [Fact]

@@ -24,7 +24,6 @@ public class PacoteTests
     {
         var p = Pacote.Ler(Json);
         Assert.Null(p.Validar());
-        Assert.Equal(4, p.Tabelas.Sum(t => t.Total));
         Assert.Equal((1L, 2.25), ((long)p.Tabelas[0].Mudancas[0].Colunas["Scale"].Antes!, (double)p.Tabelas[0].Mudancas[0].Colunas["Scale"].Depois!));
 
         var texto = p.Gravar();

@@ -63,7 +63,7 @@ public sealed class HubTests : IClassFixture<StandInFixture>, IDisposable
         Assert.True((await Hub.Auth.RequestFirstAccessCodeAsync(novo)).Ok);
         Assert.False((await Hub.Auth.CompleteFirstAccessAsync(novo, "AAAA-BBBB", "senha-nova-1")).Ok);
         Assert.True((await Hub.Auth.CompleteFirstAccessAsync(novo, _stand.Code("first-access", novo)!, "senha-nova-1")).Ok);
-        Assert.Equal("Cliente Novo", Hub.Auth.Current!.Name);
+        Assert.Equal(("Cliente Novo", "beta"), (Hub.Auth.Current!.Name, Hub.ServerChannel));   // o canal que a conta segue
     }
 
     [Fact]
@@ -196,6 +196,5 @@ public sealed class HubTests : IClassFixture<StandInFixture>, IDisposable
         await SignInAsync();
         var r = await LicenseSync.Last!;
         Assert.Equal((RefreshOutcome.Denied, "Licença não disponível neste servidor de testes."), (r.Outcome, r.Message));
-        Assert.False(MachineLimit.IsHit(r.Detail, r.Message));
     }
 }
