@@ -223,7 +223,7 @@ public partial class HomeView : UserControl
             if (session is not null) Http.LicenseSync.Start(session.AccessToken);
             await ShowPlanAsync();
             bool any = AccountOff() is null && await UpdateWindow.CheckAndPromptAsync(MainWindow.Instance, interactive);
-            var (release, error) = await PluginOps.CheckAllAsync(checkHub: false);
+            var (release, error) = await PluginOps.CheckAllAsync(notifyIfBusy: interactive, checkHub: false);
             _latest = release;
             RefreshPlugin();
             if (interactive && !any)
