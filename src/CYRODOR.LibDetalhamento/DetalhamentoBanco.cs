@@ -151,7 +151,8 @@ internal static class DetalhamentoBanco
         }
 
         var novas = new List<(TabelaPacote T, EstadoTabela E, object?[] Linha, string Id)>();
-        foreach (var (t, et) in tabelas)
+        // as tabelas referenciadas antes das que as referenciam: as chaves que as referências seguem já estão decididas
+        foreach (var (t, et) in tabelas.OrderBy(x => Profundidade(x.T.Nome)))
         {
             if (t.Tipo == TabelaPacote.Linhas)
                 foreach (var l in t.Novas.Where(l => !DeDonoFora(l)))
@@ -161,7 +162,7 @@ internal static class DetalhamentoBanco
                     if (Mapeada(t, id, k)) continue;
                     if (et.Linhas.TryGetValue(k, out var c))
                     {
-                        if (Mesma(t, et, l, c)) continue;   // a mesma linha já está
+                        if (Mesma(t, et, Seguir(t, l, chaves, outras, out _), c)) continue;   // a mesma linha já está
                         Segue(t.Nome, k, Livre(t, et), true);
                     }
                     novas.Add((t, et, l, id));
@@ -172,25 +173,18 @@ internal static class DetalhamentoBanco
                     var id = Id(t, g.First());
                     if (Mapeada(t, id, g.Key)) continue;
                     // o grupo vai inteiro ou fica de fora inteiro, como nos grupos de fábrica
-                    var fora = g.Select(l => { Seguir(t, l, chaves, outras, out var f); return f; }).FirstOrDefault(f => f is not null);
+                    string? fora = null;
+                    var seguidas = new List<object?[]>();
+                    foreach (var l in g) { seguidas.Add(Seguir(t, l, chaves, outras, out var f)); fora ??= f; }
                     if (fora is not null) { plano.Pulados.Add($"{t.Nome} {g.Key}: {fora}"); continue; }
                     if (et.Grupos.TryGetValue(g.Key, out var atual))
                     {
                         var cols = Comparadas(t, et, true).ToList();
-                        if (HashP(t, cols, g) == HashC(et, cols, atual)) continue;   // o mesmo grupo já está
+                        if (HashP(t, cols, seguidas) == HashC(et, cols, atual)) continue;   // o mesmo grupo já está
                         Segue(t.Nome, g.Key, Livre(t, et), true);
                     }
                     novas.AddRange(g.Select(l => (t, et, (object?[])l, id)));
                 }
-        }
-        foreach (var (t, et) in tabelas)
-        {
-            if (t.Tipo == TabelaPacote.Config)
-            {
-                foreach (var l in t.Novas)
-                    if (!Esquema.ConfigFora(Pacote.Texto(V(t, l, "Key"))) && !et.Config.ContainsKey(Pacote.Texto(V(t, l, "Key"))))
-                        novas.Add((t, et, l, ""));
-            }
             else if (t.Tipo == TabelaPacote.Identidade)
                 foreach (var l in t.Novas.Where(l => !DeDonoFora(l)))
                 {
@@ -207,6 +201,10 @@ internal static class DetalhamentoBanco
                     novas.Add((t, et, l, id));
                 }
         }
+        foreach (var (t, et) in tabelas.Where(x => x.T.Tipo == TabelaPacote.Config))
+            foreach (var l in t.Novas)
+                if (!Esquema.ConfigFora(Pacote.Texto(V(t, l, "Key"))) && !et.Config.ContainsKey(Pacote.Texto(V(t, l, "Key"))))
+                    novas.Add((t, et, l, ""));
 
         // 3) as linhas novas, com as referências seguindo as chaves novas
         var mapeados = new HashSet<(string, string)>();
@@ -285,10 +283,15 @@ internal static class DetalhamentoBanco
     static string Id(TabelaPacote t, object?[] l) =>
         Pacote.Hash(t.Tipo != TabelaPacote.Itens && t.ColunasIdentidade.Count > 0 ? t.ColunasIdentidade.Select(c => V(t, l, c)) : new[] { V(t, l, "Key") });
 
-    /// <summary>Colunas comparadas: as do pacote que o cliente tem, menos as ignoradas; sem a Key e as referências, se <paramref name="semRef"/>.</summary>
-    static IEnumerable<string> Comparadas(TabelaPacote t, EstadoTabela et, bool semRef) =>
+    /// <summary>Colunas comparadas: as do pacote que o cliente tem, menos as ignoradas; sem a Key, se <paramref name="semChave"/>.</summary>
+    static IEnumerable<string> Comparadas(TabelaPacote t, EstadoTabela et, bool semChave) =>
         t.Colunas.Select(c => c.Nome).Where(c => et.Tem(c) && !Ignorada(t.Nome, c) &&
-            !(semRef && (c.Equals("Key", StringComparison.OrdinalIgnoreCase) || Esquema.Alvo(t.Nome, c) is not null)));
+            !(semChave && c.Equals("Key", StringComparison.OrdinalIgnoreCase)));
+
+    /// <summary>Quantos passos de referência (Esquema) há abaixo da tabela: 0 para a que não referencia outra.</summary>
+    static int Profundidade(string tabela) =>
+        Esquema.Referencias.Where(r => r.Tabela.Equals(tabela, StringComparison.OrdinalIgnoreCase) && !r.Alvo.Equals(tabela, StringComparison.OrdinalIgnoreCase))
+            .Select(r => Profundidade(r.Alvo) + 1).DefaultIfEmpty(0).Max();
 
     static string HashP(TabelaPacote t, List<string> cols, IEnumerable<object?[]> ls) =>
         Pacote.Hash(ls.OrderBy(l => Pacote.Long(V(t, l, "Order")) ?? 0).SelectMany(l => cols.Select(c => V(t, l, c))));
@@ -296,7 +299,7 @@ internal static class DetalhamentoBanco
     static string HashC(EstadoTabela et, List<string> cols, IEnumerable<object?[]> ls) =>
         Pacote.Hash(ls.OrderBy(l => Pacote.Long(et.Valor(l, "Order")) ?? 0).SelectMany(l => cols.Select(c => et.Valor(l, c))));
 
-    /// <summary>A linha do pacote e a do cliente são a mesma: pelas colunas de identidade, ou pelo conteúdo fora a Key e as referências.</summary>
+    /// <summary>A linha do pacote (com as referências já seguidas) e a do cliente são a mesma: pelas colunas de identidade, ou pelo conteúdo fora a Key.</summary>
     static bool Mesma(TabelaPacote t, EstadoTabela et, object?[] l, object?[] c) =>
         (t.ColunasIdentidade.Count > 0 ? t.ColunasIdentidade : Comparadas(t, et, true)).All(col => Pacote.Igual(V(t, l, col), et.Valor(c, col)));
 

@@ -117,7 +117,7 @@ sealed class Biblioteca
         JsonValueKind.String => v.GetString(),
         JsonValueKind.True => true,
         JsonValueKind.False => false,
-        JsonValueKind.Number => v.TryGetInt64(out long n) ? n : v.GetDouble(),
+        JsonValueKind.Number => v.TryGetInt64(out long n) ? (object)n : v.GetDouble(),
         _ => v.GetRawText()
     };
 

@@ -126,6 +126,40 @@ public class DetalhamentoBancoTests
     }
 
     [Fact]
+    public void Planejar_GrupoELinhaComOutrasReferenciasNaChaveOcupadaGanhamChaveNova()
+    {
+        // quem referencia vem antes, no pacote, do que é referenciado
+        var p = Pacote.Ler("""
+        {"formato": 1, "tabelas": [
+          {"banco": "ASTORDETAILS", "nome": "DetailStyleMapNew", "tipo": "linhas",
+           "colunas": [{"nome": "Key", "tipo": "bigint"}, {"nome": "Items", "tipo": "bigint"}], "novas": [[30, 500]]},
+          {"banco": "ASTORDETAILS", "nome": "DetailStyleMapItems", "tipo": "itens",
+           "colunas": [{"nome": "Key", "tipo": "bigint"}, {"nome": "Order", "tipo": "int"}, {"nome": "DetailStyle", "tipo": "bigint"}],
+           "novas": [[500, 1, 200], [500, 2, 201]]},
+          {"banco": "ASTORDETAILS", "nome": "DetailStyle", "tipo": "linhas", "identidade": ["Name"],
+           "colunas": [{"nome": "Key", "tipo": "bigint"}, {"nome": "Name", "tipo": "nvarchar(100)"}], "novas": [[200, "CYRODOR C"], [201, "CYRODOR D"]]},
+          {"banco": "ASTORDETAILS", "nome": "NecessaryViewsConfiguration", "tipo": "linhas",
+           "colunas": [{"nome": "Key", "tipo": "bigint"}, {"nome": "DetObjQualifierSet", "tipo": "bigint"}], "novas": [[5, 61], [7, 60]]},
+          {"banco": "ASTORDETAILS", "nome": "DetObjQualifierSet", "tipo": "identidade", "identidade": ["Name"],
+           "colunas": [{"nome": "Key", "tipo": "bigint"}, {"nome": "Name", "tipo": "nvarchar(100)"}], "novas": [[61, "CYRODOR Q"]]}]}
+        """);
+        var e = new Estado();
+        Tabela(e, p, "DetailStyleMapNew");
+        Tabela(e, p, "DetailStyleMapItems", [500L, 1L, 3L], [500L, 2L, 4L]);
+        Tabela(e, p, "DetailStyle", [3L, "F3"], [4L, "F4"]);
+        Tabela(e, p, "NecessaryViewsConfiguration", [5L, 60L], [7L, 60L]);
+        Tabela(e, p, "DetObjQualifierSet", [60L, "Do cliente"]);
+
+        var plano = DetalhamentoBanco.Planejar(p, "ASTORDETAILS", e);
+        // o grupo 500 e a linha 5 do cliente são outros: chaves novas, e a referência ao grupo as segue; a linha 7 é a mesma
+        Assert.Equal(501L, plano.Remapeadas["DetailStyleMapItems"][500]);
+        Assert.Equal(8L, plano.Remapeadas["NecessaryViewsConfiguration"][5]);
+        Assert.Equal(new[] { "DetObjQualifierSet 61 CYRODOR Q", "NecessaryViewsConfiguration 8 61", "DetailStyle 200 CYRODOR C", "DetailStyle 201 CYRODOR D",
+                             "DetailStyleMapItems 501 1 200", "DetailStyleMapItems 501 2 201", "DetailStyleMapNew 30 501" },
+            plano.Insercoes.Select(i => i.Tabela + " " + string.Join(" ", i.Linha.Select(Pacote.Texto))));
+    }
+
+    [Fact]
     public void Planejar_TabelaQueNaoExisteFicaDeFora()
     {
         var p = DetalhamentoBanco.Planejar(P, "ASTORSETTINGS", new Estado());

@@ -26,9 +26,11 @@ public class BibliotecaTests
         Assert.Equal(2, b.TotalPerfis);
         Assert.False(b.Familias[0].Perfis.Colunas[0].Nulo);
 
+        b.Familias[0].Perfis.Linhas[1][1] = 9007199254740993L;
         var texto = b.Gravar();
         var de_novo = Biblioteca.Ler(texto);
         Assert.Equal(texto, de_novo.Gravar());
+        Assert.Equal(9007199254740993L, de_novo.Familias[0].Perfis.Linhas[1][1]);
         Assert.Contains("[\"CX 100\",100.5]", texto);
 
         var versao = b.CalcularVersao();
