@@ -80,7 +80,7 @@ internal static class ReparoModelos
     static T? Ler<T>(string arquivo) where T : class
     {
         try { return File.Exists(arquivo) ? JsonSerializer.Deserialize<T>(File.ReadAllText(arquivo)) : null; }
-        catch { return null; }
+        catch (Exception e) { throw new IOException(arquivo + ": " + e.Message, e); }   // ilegível: nada é movido nem regravado
     }
 
     static void Gravar<T>(string arquivo, T valor)

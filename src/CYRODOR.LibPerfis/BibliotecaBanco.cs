@@ -219,11 +219,11 @@ internal static class BibliotecaBanco
             var stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
             void Bkp(string t)
             {
-                if (!e.Existe(t) || backups.Any(x => x.StartsWith("CYRODOR_bkp_" + t + "_", StringComparison.OrdinalIgnoreCase)))
-                    return;
                 var nome = "CYRODOR_bkp_" + t + "_" + stamp;
                 if (nome.Length > 128)
                     nome = nome[..128];
+                if (!e.Existe(t) || backups.Contains(nome, StringComparer.OrdinalIgnoreCase))
+                    return;
                 if (!Existe(c, tx, nome))
                     using (var cmd = Cmd(c, tx, $"SELECT * INTO {Q(nome)} FROM {Q(t)}"))
                         cmd.ExecuteNonQuery();

@@ -261,7 +261,8 @@ internal static class DetalhamentoInstaller
                         s => AppLog.Info("base CYRODOR: " + s), false);
                     AppLog.Info($"base CYRODOR 1: {mdf}: {r2.Mensagem}");
                 }
-                catch (Exception e) { AppLog.Error("base CYRODOR: " + mdf, e); }
+                // falhou: o banco não é marcado e a correção volta na próxima vez
+                catch (Exception e) { throw new InvalidOperationException($"{r.Mensagem}; correção de base falhou ({e.Message}) em {mdf} — tenta de novo na próxima vez", e); }
             }
             return r;
         }

@@ -91,7 +91,12 @@ public static class ProgramInstaller
 
     /// <summary>True se o executável do produto está rodando (nome do processo = ExeName sem .exe); útil para o reinício pós-atualização.</summary>
     public static bool IsRunning(CatalogProduct p)
-        => p.ExeName != null && Process.GetProcessesByName(Path.GetFileNameWithoutExtension(p.ExeName)).Length > 0;
+    {
+        if (p.ExeName == null) return false;
+        var list = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(p.ExeName));
+        foreach (var x in list) x.Dispose();
+        return list.Length > 0;
+    }
 
     /// <summary>Baixa e instala/atualiza um Inno. O diálogo de permissão (UAC) é do próprio instalador
     /// (PrivilegesRequired=admin no spec) — o launcher roda sem ser admin.
@@ -146,7 +151,7 @@ public static class ProgramInstaller
         try
         {
             var (exe, args) = LaunchCommand(p, inst);
-            Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, WorkingDirectory = inst.Folder });
+            Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, WorkingDirectory = inst.Folder })?.Dispose();
             return null;
         }
         catch (Exception ex)

@@ -107,7 +107,8 @@ public sealed class ProgramsPanel : UserControl
         try
         {
             var uri = new Uri($"pack://application:,,,/Assets/programs/{p.Id}.png", UriKind.Absolute);
-            if (Application.GetResourceStream(uri) is null) return null;
+            if (Application.GetResourceStream(uri) is not { } res) return null;
+            res.Stream.Dispose();
             var image = new System.Windows.Media.Imaging.BitmapImage();
             image.BeginInit();
             image.UriSource = uri;

@@ -31,6 +31,11 @@ public class ReparoModelosTests
             var registro = Path.Combine(raiz, "cfg", "dwg_gerados.json");
             var regerar = Path.Combine(raiz, "cfg", "regerar_gabaritos.json");
             Directory.CreateDirectory(Path.GetDirectoryName(registro)!);
+            // registro ilegível: nada é movido e o arquivo fica como estava
+            File.WriteAllText(registro, "{ quebrado");
+            Assert.ThrowsAny<Exception>(() => ReparoModelos.Reparar(raiz, registro, regerar, null));
+            Assert.Equal("{ quebrado", File.ReadAllText(registro));
+            Assert.True(File.Exists(simbolo));
             File.WriteAllText(registro, JsonSerializer.Serialize(new Dictionary<string, int?> { [gerado26] = 2026, [gerado25] = 2025 }));
             File.WriteAllText(regerar, JsonSerializer.Serialize(new[] { "antigo.dwg" }));
 
