@@ -181,7 +181,7 @@ sealed class Biblioteca
     }
 
     static string J(string s) =>
-        System.Text.Json.JsonSerializer.Serialize(s, new JsonSerializerOptions
+        JsonSerializer.Serialize(s, new JsonSerializerOptions
         { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
 
     static string JV(object? v) => v switch

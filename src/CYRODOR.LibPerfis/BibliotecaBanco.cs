@@ -344,18 +344,18 @@ internal static class BibliotecaBanco
         var masterTipos = Tipos(c, "ProfileMasterTable");
 
         // Tabelas criadas por importações ainda não desfeitas ficam fora da exportação.
-        var demoDotNet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var tabelasImportadas = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (Existe(c, null, "CYRODOR_Biblioteca_Importacoes"))
             foreach (var l in Ler(c, null, "SELECT Dados FROM CYRODOR_Biblioteca_Importacoes WHERE Desfeita IS NULL", out _))
             {
-                try { foreach (var t in RegistroImportacao.Ler(l[0] as string ?? "{}").TabelasNovas) demoDotNet.Add(t); }
+                try { foreach (var t in RegistroImportacao.Ler(l[0] as string ?? "{}").TabelasNovas) tabelasImportadas.Add(t); }
                 catch { }
             }
 
         foreach (var l in master)
         {
             var tabela = l[iTab] as string ?? "";
-            if (!Biblioteca.TabelaValida(tabela) || demoDotNet.Contains(tabela) || !Existe(c, null, tabela))
+            if (!Biblioteca.TabelaValida(tabela) || tabelasImportadas.Contains(tabela) || !Existe(c, null, tabela))
                 continue;                          // nome inválido viraria SQL
             var f = new Familia { Tabela = tabela, Chave = ChavePrimaria(c, tabela) ?? "SectionName" };
             f.Master = new Tabela

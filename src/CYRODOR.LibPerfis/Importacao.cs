@@ -60,19 +60,19 @@ internal sealed class Importacao
         foreach (var fam in fonte.Familias)
         {
             var f = new FamiliaImp(fam);
-            var name = fam.Perfis.Indice("SectionName");
-            if (name < 0) continue;
+            var iNome = fam.Perfis.Indice("SectionName");
+            if (iNome < 0) continue;
             foreach (var row in fam.Perfis.Linhas)
             {
-                var n0 = (Convert.ToString(row[name], CultureInfo.InvariantCulture) ?? "").Trim();
-                if (n0.Length > 0) f.Perfis.Add(new PerfilImp(f, n0, row));
+                var nome = (Convert.ToString(row[iNome], CultureInfo.InvariantCulture) ?? "").Trim();
+                if (nome.Length > 0) f.Perfis.Add(new PerfilImp(f, nome, row));
             }
             f.ClasseCodigo = Formas.DoCodigo(f.Codigo, imp._classesFonte);
             f.TabelaNoDestino = destino.Secoes.ContainsKey(fam.Tabela) || destino.Master.ContainsKey(fam.Tabela);
-            var tn0 = fam.TypeNameText;
-            f.Destino = tn0.StartsWith("CYRODOR", StringComparison.OrdinalIgnoreCase) && destino.TabelaCyrodor(tn0) != null
-                ? tn0
-                : NomeFamilia(SemZz(tn0.Length > 0 ? tn0 : f.Titulo).Replace("CYRODOR - ", "").Trim());
+            var tnt = fam.TypeNameText;
+            f.Destino = tnt.StartsWith("CYRODOR", StringComparison.OrdinalIgnoreCase) && destino.TabelaCyrodor(tnt) != null
+                ? tnt
+                : NomeFamilia(SemZz(tnt.Length > 0 ? tnt : f.Titulo).Replace("CYRODOR - ", "").Trim());
             // O que o AS traz de fábrica não entra
             var fabrica = destino.Secoes.TryGetValue(fam.Tabela, out var sec) && !destino.MasterCyrodor.ContainsKey(fam.Tabela) ? sec : null;
             foreach (var p in f.Perfis)
@@ -89,18 +89,17 @@ internal sealed class Importacao
         return imp;
     }
 
-#pragma warning disable IDE1006
     // Base sintética para os testes da importação
     internal static Importacao Exemplo()
     {
         static Familia F(string tab, string code, string tnt, string[] s)
         {
             var f = new Familia { Tabela = tab };
-            f.Master = nz(new[] { "TypeName", "TypeNameText", "TableName", "RunName" }, new object[][] { new object[] { code, tnt, tab, tnt } });
-            f.Perfis = nz(new[] { "SectionName", "h" }, s.Select((x, m) => new object[] { x, 100.0 + m }).ToArray());
+            f.Master = NovaTabela(new[] { "TypeName", "TypeNameText", "TableName", "RunName" }, new object[][] { new object[] { code, tnt, tab, tnt } });
+            f.Perfis = NovaTabela(new[] { "SectionName", "h" }, s.Select((x, m) => new object[] { x, 100.0 + m }).ToArray());
             return f;
         }
-        var cl = nz(new[] { "TypeName", "TypeClass" }, new object[][] {
+        var cl = NovaTabela(new[] { "TypeName", "TypeClass" }, new object[][] {
             new object[]{"W","I"}, new object[]{"L","W"}, new object[]{"C","C"}, new object[]{"CX","C"}, new object[]{"TQ","H"}});
         var fonte = new Biblioteca
         {
@@ -117,13 +116,12 @@ internal sealed class Importacao
         dest.Secoes["AISC_W"] = new(StringComparer.OrdinalIgnoreCase) { "W 200x15", "W 250x17.9" }; // o de fábrica
         dest.Master["EXT_CYRODOR_Cantoneira"] = "CYRODOR Cantoneira";
         dest.Secoes["EXT_CYRODOR_Cantoneira"] = new(StringComparer.OrdinalIgnoreCase) { "L 50x5", "L 70x7 cliente" };
-        dest.MasterCyrodor["EXT_CYRODOR_Cantoneira"] = nz(new[] { "TypeName", "TypeNameText", "TableName", "RunName" }, new object[][] { new object[] { "XMTA04", "CYRODOR Cantoneira", "EXT_CYRODOR_Cantoneira", "CYRODOR - Cantoneira laminada Gerdau" } });
+        dest.MasterCyrodor["EXT_CYRODOR_Cantoneira"] = NovaTabela(new[] { "TypeName", "TypeNameText", "TableName", "RunName" }, new object[][] { new object[] { "XMTA04", "CYRODOR Cantoneira", "EXT_CYRODOR_Cantoneira", "CYRODOR - Cantoneira laminada Gerdau" } });
         dest.ColunasCyrodor["EXT_CYRODOR_Cantoneira"] = new() { new() { Nome = "SectionName", Tipo = "nvarchar(255)", Nulo = false }, new() { Nome = "h", Tipo = "float" } };
         foreach (var t in dest.Master.Keys) dest.Tabelas.Add(t);
 
         return Criar(fonte, dest);
     }
-#pragma warning restore IDE1006
 
     // Os perfis marcados, agrupados pela família de destino
     public List<AlvoImp> Alvos()
@@ -154,7 +152,7 @@ internal sealed class Importacao
         foreach (var sec in Destino.Secoes.Values)
         {
             foreach (var nm in sec)
-                if (nm.StartsWith(prefixo, StringComparison.OrdinalIgnoreCase) && !string.Equals(Formas.De(nm, Destino.Classes).Item1, classe, StringComparison.OrdinalIgnoreCase)) { s = false; break; }
+                if (nm.StartsWith(prefixo, StringComparison.OrdinalIgnoreCase) && !string.Equals(Formas.De(nm, Destino.Classes).classe, classe, StringComparison.OrdinalIgnoreCase)) { s = false; break; }
             if (!s) break;
         }
         return _prefixoSeguro[prefixo] = s;
@@ -168,7 +166,7 @@ internal sealed class Importacao
         var todos = Familias.SelectMany(f => f.Perfis).ToList();
         var entram = Familias.Where(f => f.Incluir).SelectMany(f => f.Perfis.Where(p => p.Incluir)).ToList();
         foreach (var p in todos)
-            p.ClasseOrigem = Formas.De(p.Origem, _classesFonte).Item1;
+            p.ClasseOrigem = Formas.De(p.Origem, _classesFonte).classe;
         // Prefixos de nome ainda não registados no destino e que nenhum perfil de fábrica usa
         var classes = new Dictionary<string, string>(Destino.Classes, StringComparer.Ordinal);
         foreach (var p in entram)
@@ -184,9 +182,9 @@ internal sealed class Importacao
             PrefixosNovos.Add(pf);
         }
         // Os nomes que as famílias CYRODOR atuais já usam (e de qual família vêm)
-        var fab = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var nomesCyrodor = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var t in Destino.MasterCyrodor.Keys)
-            if (Destino.Secoes.TryGetValue(t, out var s)) foreach (var n in s) fab.TryAdd(n, Destino.Master.TryGetValue(t, out var m) ? m : t);
+            if (Destino.Secoes.TryGetValue(t, out var s)) foreach (var n in s) nomesCyrodor.TryAdd(n, Destino.Master.TryGetValue(t, out var m) ? m : t);
 
         var nomes = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
         foreach (var p in todos)
@@ -223,7 +221,7 @@ internal sealed class Importacao
             if (p.ClasseOrigem.Length == 0)
             { p.Situacao = Situacao.SemForma; p.Detalhe = "Na origem este perfil não tinha forma (quadrado 20×20)" + (cd.Length > 0 ? "; aqui o Advance Steel vai dar a forma " + cd + "." : "; aqui também fica assim."); continue; }
             // O mesmo nome pode já existir noutra família CYRODOR
-            if (fab.TryGetValue(nome, out var outra) && !string.Equals(outra, dest, StringComparison.OrdinalIgnoreCase))
+            if (nomesCyrodor.TryGetValue(nome, out var outra) && !string.Equals(outra, dest, StringComparison.OrdinalIgnoreCase))
             { p.Situacao = Situacao.MesmoNomeCyrodor; p.Detalhe = "O mesmo nome existe em " + outra + " (outra família: pode entrar)."; continue; }
             p.Situacao = Situacao.Novo; p.Detalhe = "";
         }
@@ -342,21 +340,21 @@ internal sealed class Importacao
                             cols.Add(new() { Nome = c.Nome, Tipo = t, Nulo = true });
                         }
                 var mf = maisUsada[0];
-                var Master = mf.Fonte.Master;
-                var row = (object[])Master.Linhas[0].Clone();
-                ob(Master, row, "TypeName", a.Codigo);
-                ob(Master, row, "TypeNameText", a.Nome);
-                ob(Master, row, "TableName", a.Tabela);
-                ob(Master, row, "RunName", a.RunName);
-                var sub = Master.Texto(row, "SubTypeName"); if (sub.Length > 0) extra.Add(sub);
-                f = new Familia { Tabela = a.Tabela, Chave = "SectionName", Master = new Tabela { Colunas = Master.Colunas, Linhas = { row } } };
+                var master = mf.Fonte.Master;
+                var row = (object[])master.Linhas[0].Clone();
+                Definir(master, row, "TypeName", a.Codigo);
+                Definir(master, row, "TypeNameText", a.Nome);
+                Definir(master, row, "TableName", a.Tabela);
+                Definir(master, row, "RunName", a.RunName);
+                var sub = master.Texto(row, "SubTypeName"); if (sub.Length > 0) extra.Add(sub);
+                f = new Familia { Tabela = a.Tabela, Chave = "SectionName", Master = new Tabela { Colunas = master.Colunas, Linhas = { row } } };
                 // A Info da origem; se não houver, a de uma família da fonte que tenha
                 var info0 = maisUsada.Select(fi => fi.Fonte.Info).FirstOrDefault(t => t.Linhas.Count > 0)
                     ?? Fonte.Familias.Select(x => x.Info).FirstOrDefault(t => t.Linhas.Count > 0);
                 if (info0 != null)
                 {
                     var i0 = (object[])info0.Linhas[0].Clone();
-                    ob(info0, i0, "Short", a.Tabela);
+                    Definir(info0, i0, "Short", a.Tabela);
                     f.Info = new Tabela { Colunas = info0.Colunas, Linhas = { i0 } };
                 }
                 f.Perfis = new Tabela { Colunas = cols };
@@ -419,11 +417,11 @@ internal sealed class Importacao
         return r!;
     }
 
-    internal static Tabela nz(string[] cols, object[][] l) =>
+    internal static Tabela NovaTabela(string[] cols, object[][] l) =>
         new()
         {
             Colunas = cols.Select(c => new Coluna { Nome = c, Tipo = c == "SectionName" ? "nvarchar(255)" : "float" }).ToList(),
             Linhas = l.ToList()
         };
-    internal static void ob(Tabela tb, object[] row, string col, object v) { var i = tb.Indice(col); if (i >= 0) row[i] = v; }
+    internal static void Definir(Tabela tb, object[] row, string col, object v) { var i = tb.Indice(col); if (i >= 0) row[i] = v; }
 }

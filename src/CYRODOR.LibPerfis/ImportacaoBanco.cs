@@ -23,10 +23,10 @@ internal static class ImportacaoBanco
             "SELECT t.name FROM sys.tables t JOIN sys.columns col ON col.object_id = t.object_id WHERE col.name = 'SectionName'", out _)
             .Select(r => (string)r[0]!).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-    static Tabela TabelaDe(List<string> cols, List<object?[]> linhas, Dictionary<string, (string, bool)>? tipos = null) =>
+    static Tabela TabelaDe(List<string> cols, List<object?[]> linhas, Dictionary<string, (string Tipo, bool Nulo)>? tipos = null) =>
         new()
         {
-            Colunas = cols.Select(x => new Coluna { Nome = x, Tipo = tipos != null && tipos.TryGetValue(x, out var t) ? t.Item1 : "", Nulo = tipos == null || !tipos.TryGetValue(x, out t) || t.Item2 }).ToList(),
+            Colunas = cols.Select(x => new Coluna { Nome = x, Tipo = tipos != null && tipos.TryGetValue(x, out var t) ? t.Tipo : "", Nulo = tipos == null || !tipos.TryGetValue(x, out t) || t.Nulo }).ToList(),
             Linhas = linhas
         };
 
@@ -110,7 +110,7 @@ internal static class ImportacaoBanco
             if (ext == ".bak")
             {
                 progresso?.Invoke("Restaurando a cópia de segurança…");
-                var files = BibliotecaBanco.Ler(c, null, "RESTORE FILELISTONLY FROM DISK = @p", out var filesCols, ("@p", (object)full));
+                var files = BibliotecaBanco.Ler(c, null, "RESTORE FILELISTONLY FROM DISK = @p", out var filesCols, ("@p", full));
                 int iLog = filesCols.FindIndex(x => x.Equals("LogicalName", StringComparison.OrdinalIgnoreCase));
                 int iType = filesCols.FindIndex(x => x.Equals("Type", StringComparison.OrdinalIgnoreCase));
                 if (files.Count == 0 || iLog < 0) throw new InvalidOperationException("A cópia de segurança não tem arquivos de banco.");
@@ -127,8 +127,8 @@ internal static class ImportacaoBanco
                 catch (IOException ex) { throw new InvalidOperationException("Não deu para copiar o arquivo (está aberto por outro Advance Steel?). Feche o programa que usa ele ou use uma cópia .bak.\n\n" + ex.Message, ex); }
                 File.SetAttributes(mdf, FileAttributes.Normal);
                 var dir = Path.GetDirectoryName(full)!;
-                var baixo = Path.GetFileNameWithoutExtension(full);
-                var origLog = new[] { baixo + "_log.ldf", baixo + ".ldf" }.Select(x => Path.Combine(dir, x)).FirstOrDefault(File.Exists);
+                var nomeBase = Path.GetFileNameWithoutExtension(full);
+                var origLog = new[] { nomeBase + "_log.ldf", nomeBase + ".ldf" }.Select(x => Path.Combine(dir, x)).FirstOrDefault(File.Exists);
                 string? ldf = null;
                 if (origLog != null)
                 {
@@ -200,7 +200,7 @@ internal static class ImportacaoBanco
             if (txt.StartsWith("CYRODOR", StringComparison.OrdinalIgnoreCase) && Biblioteca.TabelaValida(nome) && tabs.Contains(nome) && !d.MasterCyrodor.ContainsKey(nome))
             {
                 d.MasterCyrodor[nome] = TabelaDe(mCols, new() { mr }, mTipos);
-                d.ColunasCyrodor[nome] = BibliotecaBanco.Tipos(c, nome).Select(kv => new Coluna { Nome = kv.Key, Tipo = kv.Value.Item1, Nulo = kv.Value.Item2 }).ToList();
+                d.ColunasCyrodor[nome] = BibliotecaBanco.Tipos(c, nome).Select(kv => new Coluna { Nome = kv.Key, Tipo = kv.Value.Tipo, Nulo = kv.Value.Nulo }).ToList();
             }
         }
         foreach (var nome in d.Master.Keys.Where(tabs.Contains).ToList())
@@ -251,7 +251,7 @@ internal static class ImportacaoBanco
         var ult = BibliotecaBanco.Ler(c, null, "SELECT TOP 1 Id FROM CYRODOR_Biblioteca_Importacoes WHERE Desfeita IS NULL ORDER BY Id DESC", out _);
         if (ult.Count == 0 || Convert.ToInt32(ult[0][0]) != id)
             throw new InvalidOperationException("Só dá para desfazer a última importação (desfaça as mais novas antes).");
-        var regRows = BibliotecaBanco.Ler(c, null, "SELECT Dados FROM CYRODOR_Biblioteca_Importacoes WHERE Id=@i", out _, ("@i", (object)id));
+        var regRows = BibliotecaBanco.Ler(c, null, "SELECT Dados FROM CYRODOR_Biblioteca_Importacoes WHERE Id=@i", out _, ("@i", id));
         var info = RegistroImportacao.Ler(regRows.Count > 0 ? regRows[0][0] as string ?? "{}" : "{}");
         string sufixo = DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + "_imp" + id;
         using var t = c.BeginTransaction();
@@ -259,7 +259,7 @@ internal static class ImportacaoBanco
         {
             foreach (var s in info.SqlDesfazer(sufixo))
             { using var cmd = BibliotecaBanco.Cmd(c, t, s); cmd.ExecuteNonQuery(); }
-            using (var mark = BibliotecaBanco.Cmd(c, t, "UPDATE CYRODOR_Biblioteca_Importacoes SET Desfeita = GETDATE() WHERE Id=@i", ("@i", (object)id))) mark.ExecuteNonQuery();
+            using (var mark = BibliotecaBanco.Cmd(c, t, "UPDATE CYRODOR_Biblioteca_Importacoes SET Desfeita = GETDATE() WHERE Id=@i", ("@i", id))) mark.ExecuteNonQuery();
             t.Commit();
         }
         catch { try { t.Rollback(); } catch { /* já revertido ou conexão caiu */ } throw; }

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
 
 namespace CYRODOR.LibPerfis
 {
@@ -189,13 +186,12 @@ namespace CYRODOR.LibPerfis
 
 		public static string De(string runName)
 		{
-			var t = runName;
-			if (t.StartsWith("CYRODOR Cliente", StringComparison.OrdinalIgnoreCase)) return Cliente;
-			if (t.StartsWith("CYRODOR LSF", StringComparison.OrdinalIgnoreCase)) return "Steel frame (LSF)";
-			if (t.StartsWith("CYRODOR Telha", StringComparison.OrdinalIgnoreCase)) return "Telhas";
-			if (t.IndexOf("Tubo", StringComparison.OrdinalIgnoreCase) >= 0) return "Tubos";
-			if (t.IndexOf("Barra", StringComparison.OrdinalIgnoreCase) >= 0) return "Barras";
-			if (t.IndexOf("Gerdau", StringComparison.OrdinalIgnoreCase) >= 0 || t.IndexOf("laminad", StringComparison.OrdinalIgnoreCase) >= 0) return "Laminados (Gerdau)";
+			if (runName.StartsWith("CYRODOR Cliente", StringComparison.OrdinalIgnoreCase)) return Cliente;
+			if (runName.StartsWith("CYRODOR LSF", StringComparison.OrdinalIgnoreCase)) return "Steel frame (LSF)";
+			if (runName.StartsWith("CYRODOR Telha", StringComparison.OrdinalIgnoreCase)) return "Telhas";
+			if (runName.IndexOf("Tubo", StringComparison.OrdinalIgnoreCase) >= 0) return "Tubos";
+			if (runName.IndexOf("Barra", StringComparison.OrdinalIgnoreCase) >= 0) return "Barras";
+			if (runName.IndexOf("Gerdau", StringComparison.OrdinalIgnoreCase) >= 0 || runName.IndexOf("laminad", StringComparison.OrdinalIgnoreCase) >= 0) return "Laminados (Gerdau)";
 			return "Formados a frio";
 		}
 
