@@ -160,13 +160,13 @@ internal static class DwgInspecao
     private static string Utf16(byte[] b, int inicio)
     {
         int n = (b.Length - inicio) / 2;
-        var sb = new char[n];
+        var letras = new char[n];
         for (int i = 0; i < n; i++)
         {
             int c = b[inicio + 2 * i] | (b[inicio + 2 * i + 1] << 8);
-            sb[i] = c >= 0x20 && c < 0x7F ? (char)c : ' ';
+            letras[i] = c >= 0x20 && c < 0x7F ? (char)c : ' ';
         }
-        return new string(sb);
+        return new string(letras);
     }
 
     // ----------------------------------------------------------------------
@@ -208,21 +208,21 @@ internal static class DwgInspecao
             seed = seed * 0x343FD + 0x269EC3;
             e[i] = (byte)(f[0x80 + i] ^ (byte)(seed >> 16));
         }
-        long rootGap = BitConverter.ToInt64(e, 84) + 256; // posição do mapa de páginas
-        int descompSis  = I32(e, 92);                     // id do mapa de seções
+        long posMapaPaginas = BitConverter.ToInt64(e, 84) + 256; // posição do mapa de páginas
+        int idMapaSecoes    = I32(e, 92);                        // id do mapa de seções
 
         // Mapa de páginas.
-        int pos = checked((int)rootGap);
-        int compSizeMap = I32(f, pos + 4), compOffMap = I32(f, pos + 8);
-        if (compSizeMap <= 0 || compSizeMap > 64 << 20) throw new InvalidDataException("mapa de páginas inválido");
-        var mapa = new byte[compSizeMap + 64];
-        Descompactar(f, pos + 20, compOffMap, mapa, 0);
+        int pos = checked((int)posMapaPaginas);
+        int tamMapaPaginas = I32(f, pos + 4), tamCompMapaPaginas = I32(f, pos + 8);
+        if (tamMapaPaginas <= 0 || tamMapaPaginas > 64 << 20) throw new InvalidDataException("mapa de páginas inválido");
+        var mapaPaginas = new byte[tamMapaPaginas + 64];
+        Descompactar(f, pos + 20, tamCompMapaPaginas, mapaPaginas, 0);
 
         var paginas = new Dictionary<int, long>();
         long ofs = 0x100;
-        for (int i = 0; i + 8 <= compSizeMap; )
+        for (int i = 0; i + 8 <= tamMapaPaginas; )
         {
-            int id = I32(mapa, i), size = I32(mapa, i + 4);
+            int id = I32(mapaPaginas, i), size = I32(mapaPaginas, i + 4);
             i += 8;
             if (id < 0) i += 16; // lacuna
             else paginas[id] = ofs;
@@ -230,38 +230,38 @@ internal static class DwgInspecao
         }
 
         // Mapa de seções, identificado pelo id lido do cabeçalho.
-        if (!paginas.TryGetValue(descompSis, out long secOfs)) throw new InvalidDataException("sem mapa de seções");
+        if (!paginas.TryGetValue(idMapaSecoes, out long secOfs)) throw new InvalidDataException("sem mapa de seções");
         pos = checked((int)secOfs);
-        int compSize = I32(f, pos + 4), compOff = I32(f, pos + 8);
-        if (compSize <= 0 || compSize > 64 << 20) throw new InvalidDataException("mapa de seções inválido");
-        var map = new byte[compSize + 64];
-        Descompactar(f, pos + 20, compOff, map, 0);
+        int tamMapaSecoes = I32(f, pos + 4), tamCompMapaSecoes = I32(f, pos + 8);
+        if (tamMapaSecoes <= 0 || tamMapaSecoes > 64 << 20) throw new InvalidDataException("mapa de seções inválido");
+        var mapaSecoes = new byte[tamMapaSecoes + 64];
+        Descompactar(f, pos + 20, tamCompMapaSecoes, mapaSecoes, 0);
 
-        int n = I32(map, 0);
-        for (int i = 20, k = 0; k < n && i + 96 <= compSize; k++)
+        int n = I32(mapaSecoes, 0);
+        for (int i = 20, k = 0; k < n && i + 96 <= tamMapaSecoes; k++)
         {
-            long paSize = BitConverter.ToInt64(map, i);
-            int pc      = I32(map, i + 8);
-            int pg      = I32(map, i + 12);
-            int enc     = I32(map, i + 20);
-            string nameE = Encoding.ASCII.GetString(map, i + 32, 64).TrimEnd('\0');
+            long tamSecao  = BitConverter.ToInt64(mapaSecoes, i);
+            int pc         = I32(mapaSecoes, i + 8);
+            int pg         = I32(mapaSecoes, i + 12);
+            int compressao = I32(mapaSecoes, i + 20);
+            string nomeSecao = Encoding.ASCII.GetString(mapaSecoes, i + 32, 64).TrimEnd('\0');
             i += 96;
-            if (nameE != nome) { i += pc * 16; continue; }
+            if (nomeSecao != nome) { i += pc * 16; continue; }
 
             // Dados no miolo de cada página, após um cabeçalho de 32 bytes.
-            long cap = Math.Max(paSize, (long)pc * pg) + 64;
+            long cap = Math.Max(tamSecao, (long)pc * pg) + 64;
             if (cap > 256 << 20) throw new InvalidDataException("seção grande demais");
             var saida = new byte[cap];
             for (int j = 0; j < pc; j++)
             {
-                int id = I32(map, i); long delta = BitConverter.ToInt64(map, i + 8);
+                int id = I32(mapaSecoes, i); long delta = BitConverter.ToInt64(mapaSecoes, i + 8);
                 i += 16;
                 if (!paginas.TryGetValue(id, out long pageOfs)) continue;
                 int p = checked((int)pageOfs);
                 uint secMask = 0x4164536BU ^ (uint)p; // máscara = 0x4164536B ^ offset absoluto da página
-                int raw = I32(f, p + 8) ^ (int)secMask;
-                if (enc == 2) Descompactar(f, p + 32, raw, saida, (int)delta);
-                else Array.Copy(f, p + 32, saida, (int)delta, Math.Min(raw, f.Length - p - 32));
+                int tamDados = I32(f, p + 8) ^ (int)secMask;
+                if (compressao == 2) Descompactar(f, p + 32, tamDados, saida, (int)delta);
+                else Array.Copy(f, p + 32, saida, (int)delta, Math.Min(tamDados, f.Length - p - 32));
             }
             return saida;
         }
@@ -272,7 +272,7 @@ internal static class DwgInspecao
     private static void Descompactar(byte[] src, int pos, int compSize, byte[] dst, int dpos)
     {
         int start = pos, d = dpos;
-        int litLeft = Opcode1(ref pos, out byte op);
+        int litLeft = ComprimentoLiterais(ref pos, out byte op);
         Array.Copy(src, pos, dst, d, litLeft); pos += litLeft; d += litLeft;
         op = 0;
 
@@ -285,35 +285,35 @@ internal static class DwgInspecao
                 len = ((op & 0xF0) >> 4) - 1;
                 matchOfs = (src[pos++] << 2) | ((op & 0x0C) >> 2);
                 if ((op & 3) != 0) { litLen = op & 3; op = 0; }
-                else litLen = Opcode1(ref pos, out op);
+                else litLen = ComprimentoLiterais(ref pos, out op);
             }
             else if (op >= 0x21 && op <= 0x3F)
             {
                 len = op - 0x1E;
-                matchOfs = Opcode2(ref pos, out litLen);
+                matchOfs = OffsetDoisBytes(ref pos, out litLen);
                 if (litLen != 0) op = 0;
-                else litLen = Opcode1(ref pos, out op);
+                else litLen = ComprimentoLiterais(ref pos, out op);
             }
             else if (op == 0x20)
             {
-                len = Opcode3(ref pos) + 0x21;
-                matchOfs = Opcode2(ref pos, out litLen);
+                len = ComprimentoLongo(ref pos) + 0x21;
+                matchOfs = OffsetDoisBytes(ref pos, out litLen);
                 if (litLen != 0) op = 0;
-                else litLen = Opcode1(ref pos, out op);
+                else litLen = ComprimentoLiterais(ref pos, out op);
             }
             else if (op >= 0x12 && op <= 0x1F)
             {
                 len = (op & 0x0F) + 2;
-                matchOfs = Opcode2(ref pos, out litLen) + 0x3FFF;
+                matchOfs = OffsetDoisBytes(ref pos, out litLen) + 0x3FFF;
                 if (litLen != 0) op = 0;
-                else litLen = Opcode1(ref pos, out op);
+                else litLen = ComprimentoLiterais(ref pos, out op);
             }
             else if (op == 0x10)
             {
-                len = Opcode3(ref pos) + 9;
-                matchOfs = Opcode2(ref pos, out litLen) + 0x3FFF;
+                len = ComprimentoLongo(ref pos) + 9;
+                matchOfs = OffsetDoisBytes(ref pos, out litLen) + 0x3FFF;
                 if (litLen != 0) op = 0;
-                else litLen = Opcode1(ref pos, out op);
+                else litLen = ComprimentoLiterais(ref pos, out op);
             }
             else if (op == 0x11) break;
             else throw new InvalidDataException("opcode inválido " + op.ToString("X"));
@@ -324,7 +324,7 @@ internal static class DwgInspecao
         }
 
         // Comprimento de literais; um byte de opcode que não é literal fica em opc.
-        int Opcode1(ref int pp, out byte opc)
+        int ComprimentoLiterais(ref int pp, out byte opc)
         {
             byte b = src[pp++];
             opc = 0;
@@ -340,7 +340,7 @@ internal static class DwgInspecao
         }
 
         // Comprimento longo de cópia.
-        int Opcode3(ref int pp)
+        int ComprimentoLongo(ref int pp)
         {
             int l = 0;
             byte b = src[pp++];
@@ -353,7 +353,7 @@ internal static class DwgInspecao
         }
 
         // Offset de cópia em dois bytes; os 2 bits baixos são literais.
-        int Opcode2(ref int pp, out int lit)
+        int OffsetDoisBytes(ref int pp, out int lit)
         {
             byte b1 = src[pp++], b2 = src[pp++];
             lit = b1 & 3;

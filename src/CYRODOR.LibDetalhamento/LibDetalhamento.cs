@@ -17,8 +17,6 @@ internal sealed class Coluna
 {
     public string Nome { get; set; } = "";
     public string Tipo { get; set; } = ""; // SQL: "varchar(100)", "nvarchar(4000)", "float", "bit", "datetime2", …
-
-    public Coluna() { }
 }
 
 internal sealed class Mudanca
@@ -26,8 +24,6 @@ internal sealed class Mudanca
     public object? Chave { get; set; } // valor da chave na linha
     public Dictionary<string, (object? Antes, object? Depois)> Colunas { get; set; } =
         new(StringComparer.OrdinalIgnoreCase);
-
-    public Mudanca() { }
 }
 
 internal sealed class GrupoFabrica
@@ -35,8 +31,6 @@ internal sealed class GrupoFabrica
     public long Grupo { get; set; }
     public List<object[]> Antes { get; set; } = new();  // sequência antes, em ordem
     public List<object[]> Depois { get; set; } = new(); // a sequência que o pacote espera
-
-    public GrupoFabrica() { }
 }
 
 internal sealed class TabelaPacote
@@ -65,8 +59,6 @@ internal sealed class ArquivoPacote
     public string Destino { get; set; } = ""; // "Padrao"
     public string Nome { get; set; } = "";    // "some.dwg"
     public string Sha256 { get; set; } = "";  // hex minúsculo do arquivo
-
-    public ArquivoPacote() { }
 }
 
 internal sealed class Pacote
@@ -123,7 +115,7 @@ internal sealed class Pacote
             // Só a pasta padrão é aceita; símbolos são gerados pelo plugin.
             if (a.Destino != "Padrao") return "destino de arquivo inválido: " + a.Destino + (a.Destino == "Symbols" ? " (símbolos são gerados pelo plugin no AS do cliente)" : "");
             if (!NomeArquivo.IsMatch(a.Nome) || a.Nome.Contains("..")) return "arquivo inválido: " + a.Nome;
-            if (!System.Text.RegularExpressions.Regex.IsMatch(a.Sha256, "^[0-9a-f]{64}$")) return a.Nome + ": sha256 inválido";
+            if (!Regex.IsMatch(a.Sha256, "^[0-9a-f]{64}$")) return a.Nome + ": sha256 inválido";
         }
         return null;
     }
@@ -276,7 +268,7 @@ internal sealed class Pacote
                 for (var i = 0; i < t.Mudancas.Count; i++)
                 {
                     var m = t.Mudancas[i];
-                    sb.Append(i == 0 ? "\n" : ",\n").Append("       {\"chave\": ").Append(JV(m.Chave)).Append(", \"colunas\": {").Append(string.Join(", ", m.Colunas.Select(c => J(c.Key) + ": [" + JV(c.Value.Item1) + ", " + JV(c.Value.Item2) + "]"))).Append("}}");
+                    sb.Append(i == 0 ? "\n" : ",\n").Append("       {\"chave\": ").Append(JV(m.Chave)).Append(", \"colunas\": {").Append(string.Join(", ", m.Colunas.Select(c => J(c.Key) + ": [" + JV(c.Value.Antes) + ", " + JV(c.Value.Depois) + "]"))).Append("}}");
                 }
                 sb.Append("\n     ]");
             }

@@ -175,8 +175,7 @@ namespace CYRODOR.LibDetalhamento
             int reconhecidos = 0;
             foreach (var n in nomes)
             {
-                string atual;
-                if (!atuais.TryGetValue((n.Tabela, n.Chave), out atual)) continue;
+                if (!atuais.TryGetValue((n.Tabela, n.Chave), out var atual)) continue;
                 if (string.Equals(atual, n.Bra, StringComparison.Ordinal)) { jaBra++; continue; }
                 if (!string.Equals(atual, n.Int, StringComparison.Ordinal)) { mantidos++; continue; }
                 reconhecidos++;
