@@ -57,14 +57,14 @@ internal static class BibliotecaPerfisInstaller
         string jsonFile = Path.Combine(implDir, "CYRODOR.BibliotecaPerfis.json");
         if (!File.Exists(jsonFile)) return null;
         Biblioteca def = Biblioteca.Ler(File.ReadAllText(jsonFile));
-        string? validar = def.Validar();
-        if (validar != null) { AppLog.Info("biblioteca de perfis inválida no bundle: " + validar); return null; }
+        string? erro = def.Validar();
+        if (erro != null) { AppLog.Info("biblioteca de perfis inválida no bundle: " + erro); return null; }
 
         string pd = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         var regs = Alvos(pd);
         var marcador = LerMarcador(MarkerFile);
         var alvos = regs.Where(a => forcar || !marcador.TryGetValue(a.Mdf, out var v) || v != def.Versao).ToList();
-        var aplicaveis = new System.Collections.Generic.List<(string Mdf, string Ldf, string Nome, string Versoes)>();
+        var aplicaveis = new System.Collections.Generic.List<(string Mdf, string Ldf, string Nome, string Serie)>();
         foreach (var alvo in alvos)
         {
             int v = VersaoArquivo(alvo.Mdf);
@@ -72,13 +72,13 @@ internal static class BibliotecaPerfisInstaller
             if (serie == null) { AppLog.Info($"biblioteca de perfis: {alvo.Nome}: banco versão {v} (conhecidas: 904, 957), não mexido"); continue; }
             aplicaveis.Add((alvo.Mdf, alvo.Ldf, alvo.Nome, serie));
         }
-        if (aplicaveis.Select(a => (a.Mdf, a.Ldf, a.Nome)).ToList() is not { Count: > 0 }) return null;
+        if (aplicaveis.Count == 0) return null;
         if (BundleInstaller.IsAutoCadRunning()) { AppLog.Info("biblioteca de perfis: Advance Steel aberto — o plugin confere ao abrir"); return null; }
         string? exe = SqlLocalDbExe();
         if (exe == null) { AppLog.Info("biblioteca de perfis: SqlLocalDB.exe não encontrado — o plugin confere ao abrir o AS"); return null; }
 
         var done = new System.Collections.Generic.List<string>();
-        foreach (var grupo in aplicaveis.GroupBy(x => x.Item4))
+        foreach (var grupo in aplicaveis.GroupBy(x => x.Serie))
         {
             if (BundleInstaller.IsAutoCadRunning()) { AppLog.Info("biblioteca de perfis: o Advance Steel abriu — parado"); break; }
             Limpar(exe);

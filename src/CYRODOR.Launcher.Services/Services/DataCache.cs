@@ -108,7 +108,7 @@ public static class DataCache
     {
         return ReferralSlot.Get(async () =>
         {
-            if (Hub.Auth.Current is null) return ((ReferralInfo?)null!, false);
+            if (Hub.Auth.Current is null) return (null!, false);
             try
             {
                 return (await Hub.License.GetReferralAsync(), true);
@@ -116,7 +116,7 @@ public static class DataCache
             catch (Exception ex)
             {
                 AppLog.Info("billing/referral: " + ex.Message);
-                return ((ReferralInfo?)null!, false);
+                return (null!, false);
             }
         });
     }
@@ -133,7 +133,7 @@ public static class DataCache
             catch (Exception e)
             {
                 LatestError = e.Message;
-                return ((ReleaseInfo?)null!, false);
+                return (null!, false);
             }
         });
     }
@@ -150,7 +150,7 @@ public static class DataCache
             catch (Exception e)
             {
                 ChangelogError = e.Message;
-                return ((IReadOnlyList<ChangelogEntry>)Array.Empty<ChangelogEntry>(), false);
+                return (Array.Empty<ChangelogEntry>(), false);
             }
         });
     }
