@@ -119,7 +119,7 @@ public partial class MainWindow : Window
             sender == NavNews ? new NewsView() :
             sender == NavPlan ? new PlanView() :
             sender == NavSettings ? new SettingsView() :
-            (System.Windows.Controls.UserControl)new HomeView();
+            new HomeView();
         Navigate(view);
     }
 
@@ -137,7 +137,7 @@ public partial class MainWindow : Window
     private void UpdateThemeButton()
     {
         ThemeButton.Content = ThemeManager.IsDark ? "Tema claro" : "Tema escuro";
-        ThemeButton.Tag = (System.Windows.Media.Geometry)FindResource(ThemeManager.IsDark ? "I.Sun" : "I.Moon");
+        ThemeButton.Tag = FindResource(ThemeManager.IsDark ? "I.Sun" : "I.Moon");
     }
 
     private void Logout_Click(object sender, RoutedEventArgs e)

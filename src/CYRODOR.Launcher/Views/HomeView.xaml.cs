@@ -46,7 +46,7 @@ public partial class HomeView : UserControl
         && !Hub.Prefs.InstallWithoutCompatibleAs;
 
     private void AsTrial_Click(object sender, RoutedEventArgs e)
-        => MainWindow.OpenUrl("https://www.autodesk.com/products/advance-steel/free-trial");
+        => MainWindow.OpenUrl(Prereqs.AutodeskTrialUrl);
 
     private async void AsAnyway_Click(object sender, RoutedEventArgs e)
     {
@@ -223,13 +223,13 @@ public partial class HomeView : UserControl
             if (session is not null) Http.LicenseSync.Start(session.AccessToken);
             await ShowPlanAsync();
             bool any = AccountOff() is null && await UpdateWindow.CheckAndPromptAsync(MainWindow.Instance, interactive);
-            var (release, error) = await PluginOps.CheckAllAsync(notifyIfBusy: interactive, checkHub: false);
+            var (release, summary) = await PluginOps.CheckAllAsync(notifyIfBusy: interactive, checkHub: false);
             _latest = release;
             RefreshPlugin();
             if (interactive && !any)
             {
                 var off = AccountOff();
-                Ui.Show(PluginMessage, off ?? "Tudo em dia: " + error, off != null);
+                Ui.Show(PluginMessage, off ?? "Tudo em dia: " + summary, off != null);
             }
             _autoInstallTried = false;   // permite instalar de novo, inclusive sem fechar o Advance Steel
             await MaybeAutoInstallAsync();
